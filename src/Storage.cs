@@ -325,7 +325,7 @@ namespace hyper
             {
                 // Remove old files.
                 string oldFile = Path.Combine(myFolder, id);
-                id = id.Substring(id.LastIndexOf('\\') + 1); // Ensure only the id (not "<path>\<id>") is returned.
+                id = id.Substring(id.LastIndexOf(Path.DirectorySeparatorChar) + 1); // Ensure only the id (not the "<path>" before it) is returned.
 
                 try
                 {
