@@ -134,6 +134,14 @@ namespace hyper
         }
 
         /// <summary>
+        /// Check that a path stays inside the folder once "..", absolute paths and the like are resolved.
+        /// </summary>
+        private static bool isInFolder(string folder, string path)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
         /// Handle the "enabled" message.
         /// </summary>
         private void handleEnabled(HttpResponse r)
@@ -157,10 +165,11 @@ namespace hyper
         /// Sanitize a string so that it can be used as a path containing not 
         /// containing any file-system specific characters like slash and
         /// other string from http://msdn.microsoft.com/en-us/library/windows/desktop/aa365247%28v=vs.85%29.aspx
+        /// and not made only of dots (like "..", which would leave the folder).
         /// </summary>
         private static string fileNameFilter(string fileName)
         {
-            return new System.Text.RegularExpressions.Regex("[\0\"\\\\<>:/|?*]").Replace(fileName, "#");
+            return new System.Text.RegularExpressions.Regex("[\0\"\\\\<>:/|?*]|^\\.+$").Replace(fileName, "#");
         }
 
         /// <summary>
@@ -223,7 +232,7 @@ namespace hyper
                 }
 
                 string tt = Path.Combine(myFolder, id) + ".json";
-                if (!File.Exists(tt))
+                if (!isInFolder(myFolder, tt) || !File.Exists(tt))
                 {
                     writeError(r, "unknown_blobid", "Blob not found", 200);
                     return;
@@ -262,7 +271,7 @@ namespace hyper
             {
                 Guid id_guid = Guid.NewGuid();
                 id = id_guid.ToString("D");
-                if (sco == "")
+                if (string.IsNullOrEmpty(sco))
                 {
                     writeError(r, "missing_scoId", "Missing mandatory scoId field", 200);
                     return;
@@ -289,7 +298,7 @@ namespace hyper
                 warnings.Add("Tag was more than 20 characters and has been truncated");
             }
 
-            if (meta.Length > 1000)
+            if (meta != null && meta.Length > 1000)
             {
                 meta = meta.Substring(0, 1000);
                 warnings.Add("Meta was more than 1000 characters and has been truncated");
@@ -449,7 +458,7 @@ namespace hyper
             // Known file name
             string myFolder = getOutputFolder();
             string st = Path.Combine(myFolder, id);
-            if (!File.Exists(st + ".json"))
+            if (!isInFolder(myFolder, st) || !File.Exists(st + ".json"))
             {
                 writeError(r, "delete_error", "Blob does not exist", 200);
                 return;
@@ -614,6 +623,11 @@ namespace hyper
             // Known file name
             string myFolder = getOutputFolder();
             string st = Path.Combine(myFolder, id);
+            if (!isInFolder(myFolder, st))
+            {
+                writeError(r, "read_error", "Blob does not exist", 404);
+                return;
+            }
             try
             {
                 using (var reader = File.OpenText(st + ".json"))
@@ -723,11 +737,11 @@ namespace hyper
                     case '\t': ss.Append("\\t"); break;
                     case '\b': ss.Append("\\b"); break;
                     case '\f': ss.Append("\\f"); break;
-                    case '\v': ss.Append("\\v"); break;
+                    case '\v': ss.Append("\\u000b"); break;
                     case '\r': ss.Append("\\r"); break;
                     case '\n': ss.Append("\\n"); break;
                     case '\\': ss.Append("\\\\"); break;
-                    default: ss.Append(c); break;
+                    default: ss.Append(c < ' ' ? "\\u" + ((int)c).ToString("x4") : c.ToString()); break;
                 }
             }
             return ss.ToString();
@@ -854,8 +868,10 @@ namespace hyper
             try
             {
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                Stream reader = assembly.GetManifestResourceStream("hyper_storage_server.readme.txt");
-                reader.CopyTo(r.OutputStream);
+                using (Stream reader = assembly.GetManifestResourceStream("hyper_storage_server.readme.txt"))
+                {
+                    reader.CopyTo(r.OutputStream);
+                }
             }
             catch (Exception e)
             {

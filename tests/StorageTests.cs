@@ -32,6 +32,8 @@ namespace hyper.tests
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             }
             Directory.CreateDirectory(tempFolder);
+            File.WriteAllText(Path.Combine(tempFolder, "outside.json"), "{\"content_type\": \"text/plain\"}");
+            File.WriteAllText(Path.Combine(tempFolder, "outside.hyperfile"), "not a blob");
             fastCgi = start("fastcgi-mono-server4", "/applications=/:" + Path.Combine(root, "src") + " /socket=tcp:127.0.0.1:9000");
             nginx = start("nginx", "-p " + root + " -c nginx.conf");
             for (int i = 0; i != 120; i++)
@@ -141,7 +143,7 @@ namespace hyper.tests
         public void addGivesEachBlobItsOwnIdAndUrls()
         {
             var first = add("sco=add1&subSco=s1&tag=t&group=g1");
-            var second = add("sco=add2&subSco=s2&tag=t&group=g2", "other", "application/json");
+            var second = send("POST", "add?attempt=1700000000000&sco=add2&subSco=s2&tag=t&group=g2", Encoding.UTF8.GetBytes("other"), "application/json").json;
             Assert.NotEqual(first["id"], second["id"]);
             foreach (var blob in new[] { first, second })
             {
@@ -214,6 +216,9 @@ namespace hyper.tests
         [InlineData("POST", "update?attempt=1&tag=t", "missing_blobid", 200)]
         [InlineData("POST", "update?attempt=1&tag=t&id=nothing", "unknown_blobid", 200)]
         [InlineData("GET", "read", "missing_blobid", 200)]
+        [InlineData("GET", "read?id=..%2Foutside", "read_error", 404)]
+        [InlineData("GET", "delete?id=..%2Foutside", "delete_error", 200)]
+        [InlineData("POST", "update?attempt=1&tag=t&id=..%2Foutside", "unknown_blobid", 200)]
         public void errorsAnswerTheirCode(string method, string route, string error, int status)
         {
             Answer answer = send(method, route, method == "POST" ? new byte[] { 1 } : null);
@@ -240,6 +245,8 @@ namespace hyper.tests
         {
             add("sco=attempt&tag=t");
             Assert.True(Directory.Exists(Path.Combine(host.tempFolder, "hyper_storage", "2023-11-14T22-13-20.0000000Z", "attempt")));
+            send("POST", "add?attempt=..&sco=..&tag=t", new byte[] { 1 });
+            Assert.True(Directory.Exists(Path.Combine(host.tempFolder, "hyper_storage", "#", "#")));
         }
     }
 }
