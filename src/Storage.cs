@@ -554,7 +554,7 @@ namespace hyper
                                     }
                                     writeIndent(output, 2);
                                     output.Write('"');
-                                    output.Write(eacapeJSonString(json.id));
+                                    output.Write(escapeJsonString(json.id));
                                     output.Write("\":");
                                     if (f.colonSpace)
                                     {
@@ -725,7 +725,7 @@ namespace hyper
         /// <summary>
         /// Sanitize the text for JSon compliance.
         /// </summary>
-        private string eacapeJSonString(string text)
+        private string escapeJsonString(string text)
         {
             StringBuilder ss = new System.Text.StringBuilder();
             for (int i = 0; i != text.Length; i++)
@@ -775,7 +775,7 @@ namespace hyper
                 }
                 writeIndent(r, f.indent);
                 r.Write('"');
-                r.Write(eacapeJSonString(tag));
+                r.Write(escapeJsonString(tag));
                 r.Write("\":");
                 if (f.colonSpace)
                 {
@@ -793,7 +793,7 @@ namespace hyper
         {
             if (value != null)
             {
-                writeJsonTagDirect(r, tag, '"' + eacapeJSonString(value) + '"', ref addComma, f);
+                writeJsonTagDirect(r, tag, '"' + escapeJsonString(value) + '"', ref addComma, f);
             }
         }
 
@@ -809,7 +809,7 @@ namespace hyper
                 foreach (var value in values)
                 {
                     if (!addCommaValues) str += ',';
-                    str += '\n' + new string(' ', f.indent + 4) + '"' + eacapeJSonString(value) + '"';
+                    str += '\n' + new string(' ', f.indent + 4) + '"' + escapeJsonString(value) + '"';
                     addCommaValues = false;
                 }
                 str += "]";
