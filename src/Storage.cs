@@ -231,8 +231,8 @@ namespace hyper
                     return;
                 }
 
-                string tt = Path.Combine(myFolder, id) + ".json";
-                if (!isInFolder(myFolder, tt) || !File.Exists(tt))
+                string jsonFile = Path.Combine(myFolder, id) + ".json";
+                if (!isInFolder(myFolder, jsonFile) || !File.Exists(jsonFile))
                 {
                     writeError(r, "unknown_blobid", "Blob not found", 200);
                     return;
@@ -241,7 +241,7 @@ namespace hyper
                 StorageServerJson json;
                 try
                 {
-                    using (var reader = File.OpenText(tt))
+                    using (var reader = File.OpenText(jsonFile))
                     {
                         JavaScriptSerializer jsonParser = new JavaScriptSerializer();
                         json = jsonParser.Deserialize<StorageServerJson>(reader.ReadToEnd());
@@ -457,16 +457,16 @@ namespace hyper
             }
             // Known file name
             string myFolder = getOutputFolder();
-            string st = Path.Combine(myFolder, id);
-            if (!isInFolder(myFolder, st) || !File.Exists(st + ".json"))
+            string blobFile = Path.Combine(myFolder, id);
+            if (!isInFolder(myFolder, blobFile) || !File.Exists(blobFile + ".json"))
             {
                 writeError(r, "delete_error", "Blob does not exist", 200);
                 return;
             }
             try
             {
-                File.Delete(st + ".json");
-                File.Delete(st + ".hyperfile");
+                File.Delete(blobFile + ".json");
+                File.Delete(blobFile + ".hyperfile");
 
                 var f = new JsonFormat();
                 r.ContentType = "application/json";
@@ -622,20 +622,20 @@ namespace hyper
             }
             // Known file name
             string myFolder = getOutputFolder();
-            string st = Path.Combine(myFolder, id);
-            if (!isInFolder(myFolder, st))
+            string blobFile = Path.Combine(myFolder, id);
+            if (!isInFolder(myFolder, blobFile))
             {
                 writeError(r, "read_error", "Blob does not exist", 404);
                 return;
             }
             try
             {
-                using (var reader = File.OpenText(st + ".json"))
+                using (var reader = File.OpenText(blobFile + ".json"))
                 {
                     JavaScriptSerializer jsonParser = new JavaScriptSerializer();
                     r.ContentType = jsonParser.Deserialize<StorageServerJson>(reader.ReadToEnd()).content_type;
                 }
-                using (FileStream fs = File.Open(st + ".hyperfile", FileMode.Open))
+                using (FileStream fs = File.Open(blobFile + ".hyperfile", FileMode.Open))
                 {
                     fs.CopyTo(r.OutputStream);
                 }
@@ -805,12 +805,12 @@ namespace hyper
             if (values != null)
             {
                 string str = "[";
-                bool addCommaValues = true;
+                bool firstValue = true;
                 foreach (var value in values)
                 {
-                    if (!addCommaValues) str += ',';
+                    if (!firstValue) str += ',';
                     str += '\n' + new string(' ', f.indent + 4) + '"' + escapeJsonString(value) + '"';
-                    addCommaValues = false;
+                    firstValue = false;
                 }
                 str += "]";
                 writeJsonTagDirect(r, tag, str, ref addComma, f);
