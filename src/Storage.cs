@@ -269,8 +269,7 @@ namespace hyper
             }
             else
             {
-                Guid id_guid = Guid.NewGuid();
-                id = id_guid.ToString("D");
+                id = Guid.NewGuid().ToString("D");
                 if (string.IsNullOrEmpty(sco))
                 {
                     writeError(r, "missing_scoId", "Missing mandatory scoId field", 200);
@@ -285,8 +284,7 @@ namespace hyper
             }
 
             // Sanitize tag
-            string newTag = tag;
-            newTag = tagChars.Replace(tag, "");
+            string newTag = tagChars.Replace(tag, "");
             if (tag != newTag)
             {
                 warnings.Add("Tag '" + tag + "' contained illegal characters. A tag name should only contain english alphabets, dash, dot and numbers");
@@ -310,10 +308,8 @@ namespace hyper
             }
 
             // Remove trailing slash for sanitization
-            string newGroup = group;
-            newGroup = newGroup.TrimEnd(new char[] { '/' });
-            group = newGroup;
-            newGroup = groupChars.Replace(newGroup, "");
+            group = group.TrimEnd(new char[] { '/' });
+            string newGroup = groupChars.Replace(group, "");
             if (group != newGroup)
             {
                 warnings.Add("Group '" + group + "' contained illegal characters. A group name should only contain english alphabets, dash, dot, forward-slash and numbers");
