@@ -169,7 +169,7 @@ namespace hyper
         /// </summary>
         private static string fileNameFilter(string fileName)
         {
-            return new System.Text.RegularExpressions.Regex("[\0\"\\\\<>:/|?*]|^\\.+$").Replace(fileName, "#");
+            return new Regex("[\0\"\\\\<>:/|?*]|^\\.+$").Replace(fileName, "#");
         }
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace hyper
                 r.ContentType = "application/json";
                 r.Write('{');
                 bool addCommaEnd = false;
-                string urlId = "?id=" + System.Uri.EscapeDataString(storageFile);
+                string urlId = "?id=" + Uri.EscapeDataString(storageFile);
                 writeJsonTag(r.Output, "id", "{" + id + "}", ref addCommaEnd, f);
                 writeJsonTag(r.Output, "tag", tag, ref addCommaEnd, f);
                 writeJsonTag(r.Output, "group", group, ref addCommaEnd, f);
@@ -533,9 +533,9 @@ namespace hyper
                                 if (!string.IsNullOrEmpty(subSco) && subSco != json.subSco) continue;
 
                                 string urlCanonicalReadPath = getCanonicalPath(fileName);
-                                string urlReadId = urlBase + "read?" + "id=" + System.Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
-                                string urlDeleteId = urlBase + "delete?" + "id=" + System.Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
-                                string urlUpdateId = urlBase + "update?" + "attempt=" + sanitizedAttempt + "&id=" + System.Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
+                                string urlReadId = urlBase + "read?" + "id=" + Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
+                                string urlDeleteId = urlBase + "delete?" + "id=" + Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
+                                string urlUpdateId = urlBase + "update?" + "attempt=" + sanitizedAttempt + "&id=" + Uri.EscapeDataString(urlCanonicalReadPath.Substring(canonicalOutputPathLen, urlCanonicalReadPath.Length - fileExt.Length - canonicalOutputPathLen));
 
                                 if (json != null && !string.IsNullOrEmpty(json.id))
                                 {
@@ -723,7 +723,7 @@ namespace hyper
         /// </summary>
         private string escapeJsonString(string text)
         {
-            StringBuilder ss = new System.Text.StringBuilder();
+            StringBuilder ss = new StringBuilder();
             for (int i = 0; i != text.Length; i++)
             {
                 char c = text[i];
