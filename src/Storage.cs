@@ -548,7 +548,7 @@ namespace hyper
                                     {
                                         output.Write('\n');
                                     }
-                                    writeIndent(output, 2);
+                                    writeIndent(output, JsonFormat.defaultIndent);
                                     output.Write('"');
                                     output.Write(escapeJsonString(json.id));
                                     output.Write("\":");
@@ -576,7 +576,7 @@ namespace hyper
                                     {
                                         output.Write('\n');
                                     }
-                                    writeIndent(output, 2);
+                                    writeIndent(output, JsonFormat.defaultIndent);
                                     output.Write('}');
                                     addComma = true;
                                 }
