@@ -733,7 +733,6 @@ namespace hyper
                     case '\t': ss.Append("\\t"); break;
                     case '\b': ss.Append("\\b"); break;
                     case '\f': ss.Append("\\f"); break;
-                    case '\v': ss.Append("\\u000b"); break;
                     case '\r': ss.Append("\\r"); break;
                     case '\n': ss.Append("\\n"); break;
                     case '\\': ss.Append("\\\\"); break;
